@@ -1,0 +1,27 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace NetCheck
+{
+    public static class Dns
+    {
+        /// <summary>
+        /// Returns true only when the name resolves to at least one address; a SocketException
+        /// counts as not resolving.
+        /// </summary>
+        public static bool DnsCheck(string hostName)
+        {
+            try
+            {
+                var ipAddress = System.Net.Dns.GetHostEntry(hostName);
+                if (ipAddress.AddressList.Length > 0)
+                    return true;
+            }
+            catch (SocketException)
+            {
+            }
+
+            return false;
+        }
+    }
+}
