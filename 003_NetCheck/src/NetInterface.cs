@@ -1,0 +1,15 @@
+using System.Net.NetworkInformation;
+
+namespace NetCheck
+{
+    public class NetInterface
+    {
+        /// <summary>
+        /// The machine's network interfaces.
+        /// </summary>
+        public NetworkInterface[] GetNetWorkInterface()
+        {
+            return NetworkInterface.GetAllNetworkInterfaces();
+        }
+    }
+}
