@@ -66,7 +66,7 @@ namespace NetCheckGUI
         public string ToSting()
         {
             return String.Format("ping {0}({1}) = {2}", _targetHost, _comment,
-                                                _allPingResult.ToString());
+                                                string.Join(", ", _allPingResult));
         }
     }
 
@@ -118,6 +118,9 @@ namespace NetCheckGUI
                 if(interfacePingReport != null)
                 {
                     _interfacePingeports.Add(interfacePingReport);
+                    _addMessage(new NetCheckError(string.Join("\n", interfacePingReport._networkCard,
+                        interfacePingReport.InterfaceIPList.ToSting(), interfacePingReport.DnsPingList.ToSting(),
+                        interfacePingReport.DhcpPingList.ToSting(), interfacePingReport.GateWayPingList.ToSting())));
                 }
 
             }

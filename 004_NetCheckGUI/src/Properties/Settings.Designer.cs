@@ -12,5 +12,15 @@ namespace NetCheckGUI.Properties
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("server.netcheck.test")]
+        public string DnsCheckHostName
+        {
+            get
+            {
+                return ((string)(this["DnsCheckHostName"]));
+            }
+        }
     }
 }
