@@ -123,22 +123,22 @@ public partial class DlManApp
 		}
 	}
 
-	static unsafe bool dlman_is_finished_line_installp(DlManAppModel* m)
+	internal static unsafe bool dlman_is_finished_line_installp(DlManAppModel* m)
 	{
 		return ini_value("install") == "finished";
 	}
 
-	static unsafe void dlman_quit_startup_setup_line(DlManAppModel* m)
+	internal static unsafe void dlman_quit_startup_setup_line(DlManAppModel* m)
 	{
 		ini_set("startup", null);
 	}
 
-	static unsafe bool dlman_remove_admin_setting(DlManAppModel* m)
+	internal static unsafe bool dlman_remove_admin_setting(DlManAppModel* m)
 	{
 		return ini_set("root", null);
 	}
 
-	static unsafe bool dlman_is_root_set(DlManAppModel* m)
+	internal static unsafe bool dlman_is_root_set(DlManAppModel* m)
 	{
 		return ini_value("root") != null && File.Exists(dp8_path(cw_cstr(&m->root_path)));
 	}
@@ -151,7 +151,7 @@ public partial class DlManApp
 		}
 	}
 
-	static unsafe void dlman_create_folder_structure(DlManAppModel* m)
+	internal static unsafe void dlman_create_folder_structure(DlManAppModel* m)
 	{
 		string root = cw_cstr(&m->root_path);
 		Directory.CreateDirectory(Path.Combine(root, "books"));
