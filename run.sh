@@ -15,7 +15,7 @@ mkdir -p stubs/lib
 cc -shared -fPIC -O2 -o stubs/lib/libiphlpapi.so stubs/iphlpapi.c
 stubs/netns.sh
 in_net="ip netns exec netcheck"
-$in_net python3 stubs/bookserver.py stubs/bookdata &
+$in_net python3 stubs/bookserver.py stubs/bookdata 2>/dev/null &
 trap "kill $!" EXIT
 [ -n "$DISPLAY" ] || in_net="$in_net xvfb-run -a"
 case "$1" in

@@ -18,15 +18,17 @@ public class NetCheckGUITests
     {
         var model = new NetCheckModel();
         var worker = NewWorker();
-        var last = -1;
-        var done = new ManualResetEvent(false);
+        var reachedEnd = new ManualResetEvent(false);
         worker.DoWork += (s, e) => model.Execute(worker, e);
-        worker.ProgressChanged += (s, e) => last = e.ProgressPercentage;
-        worker.RunWorkerCompleted += (s, e) => done.Set();
+        worker.ProgressChanged += (s, e) =>
+        {
+            if (e.ProgressPercentage == model.GetProgressCount())
+            {
+                reachedEnd.Set();
+            }
+        };
         worker.RunWorkerAsync();
-        Assert.True(done.WaitOne(60000));
-        Thread.Sleep(100);
-        Assert.Equal(model.GetProgressCount(), last);
+        Assert.True(reachedEnd.WaitOne(60000));
         var report = Assert.Single(model.Messages).Message;
         Assert.Contains("veth-c", report);
         Assert.Contains("10.77.0.1(ゲートウェイIP) 送信 10 受信 10", report);
