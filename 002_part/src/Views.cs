@@ -65,7 +65,7 @@ namespace dlman
 
 		public AdminSetupView()
 		{
-			FlowLayoutPanel panel = ViewParts.panel(this, ViewParts.app_title, 420, 80);
+			FlowLayoutPanel panel = ViewParts.panel(this, ViewParts.app_title, 420, 40);
 			string[] labels = { "終了", "管理者用設定を開始", "共有の設定を解除" };
 			for (int i = 0; i < labels.Length; i++) {
 				int button = i;
@@ -85,7 +85,7 @@ namespace dlman
 
 		public SelectInitializationView()
 		{
-			FlowLayoutPanel panel = ViewParts.panel(this, "データフォルダの選択", 460, 80);
+			FlowLayoutPanel panel = ViewParts.panel(this, "データフォルダの選択", 460, 40);
 			ViewParts.button(panel, "新しいデータフォルダを作成", (s, e) => {
 				new_folder_selected_p = true;
 				DialogResult = DialogResult.OK;
@@ -107,7 +107,7 @@ namespace dlman
 
 		public ProgressView(DlManApp app, int max)
 		{
-			FlowLayoutPanel panel = ViewParts.panel(this, ViewParts.app_title, 380, 70);
+			FlowLayoutPanel panel = ViewParts.panel(this, ViewParts.app_title, 380, 60);
 			ControlBox = false;
 			message = ViewParts.label(panel, "処理中です。", 360);
 			bar.Maximum = max;
@@ -313,7 +313,7 @@ namespace dlman
 		public PreferenceView(DlManApp app)
 		{
 			string root = app.rootPath();
-			FlowLayoutPanel panel = ViewParts.panel(this, "設定", 480, 90);
+			FlowLayoutPanel panel = ViewParts.panel(this, "設定", 480, 60);
 			Label folder = ViewParts.label(panel, "データフォルダ: " + root, 460);
 			ViewParts.button(panel, "データの保存先を変更", (s, e) => {
 				OpenFileDialog dialog = new OpenFileDialog { Filter = "data.dp8|data.dp8" };
