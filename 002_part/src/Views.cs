@@ -24,12 +24,11 @@ namespace dlman
 			return panel;
 		}
 
-		public static Button button(Control parent, string text, EventHandler click)
+		public static void button(Control parent, string text, EventHandler click)
 		{
 			Button button = new Button { Text = text, AutoSize = true };
 			button.Click += click;
 			parent.Controls.Add(button);
-			return button;
 		}
 
 		public static Label label(Control parent, string text, int width)
@@ -259,8 +258,9 @@ namespace dlman
 			TextBox name = new TextBox { Text = shelf[1], Width = 300 };
 			panel.Controls.Add(name);
 			CheckedListBox titles = ViewParts.list<CheckedListBox>(panel, app.dataLines("book"), 400, 220);
+			string[] book_ids = shelf[2].Split(',');
 			for (int i = 0; i < titles.Items.Count; i++) {
-				titles.SetItemChecked(i, shelf[2].Split(',').Contains(ViewParts.id(titles.Items[i]).ToString()));
+				titles.SetItemChecked(i, book_ids.Contains(ViewParts.id(titles.Items[i]).ToString()));
 			}
 			ViewParts.button(panel, "OK", (s, e) => {
 				app.setShelf(index, name.Text, string.Join(",", titles.CheckedItems.Cast<object>().Select(ViewParts.id)));
