@@ -179,13 +179,18 @@ public partial class DlManApp
 		File.WriteAllLines(dp8_path(folder), lines.Select(l => string.Join("\t", l)));
 	}
 
+	static void remove_folder(string folder)
+	{
+		if (Directory.Exists(folder)) {
+			Directory.Delete(folder, true);
+		}
+	}
+
 	static unsafe void dlman_reset(DlManAppModel* m)
 	{
 		string root = cw_cstr(&m->root_path);
 		string books = Path.Combine(root, "books");
-		if (Directory.Exists(books)) {
-			Directory.Delete(books, true);
-		}
+		remove_folder(books);
 		Directory.CreateDirectory(books);
 		File.WriteAllText(dp8_path(root), "");
 		m->model.local_user_id = 0;
@@ -263,9 +268,7 @@ public partial class DlManApp
 			return false;
 		}
 		string folder = Path.Combine(root, "books", online[1]);
-		if (Directory.Exists(folder)) {
-			Directory.Delete(folder, true);
-		}
+		remove_folder(folder);
 		using (ZipArchive archive = new ZipArchive(new MemoryStream(zip))) {
 			archive.ExtractToDirectory(folder);
 		}
@@ -290,9 +293,7 @@ public partial class DlManApp
 		}
 		dp8_write(root, lines);
 		string folder = Path.Combine(root, "books", book_id.ToString());
-		if (Directory.Exists(folder)) {
-			Directory.Delete(folder, true);
-		}
+		remove_folder(folder);
 		return true;
 	}
 
