@@ -35,6 +35,14 @@ public class NetCheckGUITests
     }
 
     [Fact]
+    public void PingListTextHoldsItsStatistics()
+    {
+        var list = new PingIpList("ゲートウェイIP");
+        list.Add(System.Net.IPAddress.Parse("10.77.0.1"), NewWorker());
+        Assert.Contains("= 10.77.0.1(ゲートウェイIP) 送信 10 受信 10", list.ToString());
+    }
+
+    [Fact]
     public void FailedLookupAddsAMessage()
     {
         var settings = NetCheckGUI.Properties.Settings.Default;

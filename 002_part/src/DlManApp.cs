@@ -337,22 +337,25 @@ public partial class DlManApp : IDisposable
 					// Leaves the loop without setting a root folder.
 					break;
 				}
-				FolderBrowserDialog folder_selection_view = new FolderBrowserDialog();
-				folder_selection_view.ShowNewFolderButton = false;
-				if (folder_selection_view.ShowDialog() == DialogResult.OK) {
-					string folder = folder_selection_view.SelectedPath;
-					dlman_set_root(app_model, folder);
-					if (dlman_is_root_set(app_model)) {
-						dlman_create_folder_structure(app_model);
-						break;
+				using (FolderBrowserDialog folder_selection_view = new FolderBrowserDialog()) {
+					folder_selection_view.ShowNewFolderButton = false;
+					if (folder_selection_view.ShowDialog() == DialogResult.OK) {
+						string folder = folder_selection_view.SelectedPath;
+						dlman_set_root(app_model, folder);
+						if (dlman_is_root_set(app_model)) {
+							dlman_create_folder_structure(app_model);
+							break;
+						}
+						MessageBox.Show(string.Format("ERROR 010\nデータフォルダ{0}は"
+								+ "\n既存のデータフォルダではありません。\n", folder),
+							"デイジーポッド８管理者用設定", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					}
-					MessageBox.Show(string.Format("ERROR 010\nデータフォルダ{0}は"
-							+ "\n既存のデータフォルダではありません。\n", folder),
-						"デイジーポッド８管理者用設定", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				}
+				select_init_view.Dispose();
 				select_init_view = new dlman.SelectInitializationView();
 				cancelled_p = select_init_view.ShowDialog() == DialogResult.Cancel;
 			}
+			select_init_view.Dispose();
 			// Only a cancel makes this return false.
 			if (cancelled_p) {
 				result = false;
@@ -387,11 +390,11 @@ public partial class DlManApp : IDisposable
 					case 2:
 						bool r = dlman_remove_admin_setting(app_model);
 						GC.KeepAlive(this);
-						// Shows the screen again if removal failed. The message below appears in
-						// either case.
+						// Shows the screen again if removal failed, after saying so.
 						retry_p = !r;
-						System.Windows.Forms.MessageBox.Show("共有の設定を解除しました。",
-								"デイジーポッド８管理者用設定", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+						System.Windows.Forms.MessageBox.Show(r ? "共有の設定を解除しました。" : "共有の設定を解除できませんでした。",
+								"デイジーポッド８管理者用設定", System.Windows.Forms.MessageBoxButtons.OK,
+								r ? System.Windows.Forms.MessageBoxIcon.Asterisk : System.Windows.Forms.MessageBoxIcon.Hand);
 						break;
 				}
 			} while (retry_p);

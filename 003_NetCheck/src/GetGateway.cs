@@ -66,8 +66,13 @@ namespace NetCheck
             pIpForwardTable = Marshal.AllocHGlobal(iSize);
 
             // Second call fills the buffer sized by the first; the route table is sorted because
-            // the last argument is true.
-            NativeMethods.GetIpForwardTable(pIpForwardTable, ref iSize, true);
+            // the last argument is true. When it fails (the table grew meanwhile) no gateway is
+            // returned.
+            if (NativeMethods.GetIpForwardTable(pIpForwardTable, ref iSize, true) != 0)
+            {
+                Marshal.FreeHGlobal(pIpForwardTable);
+                yield break;
+            }
 
             // The table is copied into managed rows before the buffer is freed, so later reads
             // never touch freed memory.

@@ -63,7 +63,7 @@ namespace NetCheckGUI
         /// string型へ変換
         /// </summary>
         /// <returns>文字列。</returns>
-        public string ToSting()
+        public override string ToString()
         {
             return String.Format("ping {0}({1}) = {2}", _targetHost, _comment,
                                                 string.Join(", ", _allPingResult));
@@ -119,8 +119,8 @@ namespace NetCheckGUI
                 {
                     _interfacePingeports.Add(interfacePingReport);
                     _addMessage(new NetCheckError(string.Join("\n", interfacePingReport._networkCard,
-                        interfacePingReport.InterfaceIPList.ToSting(), interfacePingReport.DnsPingList.ToSting(),
-                        interfacePingReport.DhcpPingList.ToSting(), interfacePingReport.GateWayPingList.ToSting())));
+                        interfacePingReport.InterfaceIPList, interfacePingReport.DnsPingList,
+                        interfacePingReport.DhcpPingList, interfacePingReport.GateWayPingList)));
                 }
 
             }
