@@ -118,8 +118,9 @@ public partial class DlManApp
 		if (folder != null) {
 			return folder;
 		}
-		FolderBrowserDialog folder_selection_view = new FolderBrowserDialog();
-		return folder_selection_view.ShowDialog() == DialogResult.OK ? folder_selection_view.SelectedPath : null;
+		using (FolderBrowserDialog folder_selection_view = new FolderBrowserDialog()) {
+			return folder_selection_view.ShowDialog() == DialogResult.OK ? folder_selection_view.SelectedPath : null;
+		}
 	}
 
 	// Portable data is laid out like a data folder: data.dp8 with book lines, and books/<book_id>/.

@@ -161,7 +161,7 @@ public partial class DlManApp
 		ini_set("root", root);
 	}
 
-	static string dp8_path(string folder)
+	internal static string dp8_path(string folder)
 	{
 		return Path.Combine(folder, "data.dp8");
 	}

@@ -294,7 +294,7 @@ namespace dlman
 			try {
 				users.Items.Clear();
 				users.Items.AddRange(app.dataLines("user").Select(ViewParts.item).ToArray());
-				return File.Exists(Path.Combine(app.rootPath(), "data.dp8"));
+				return File.Exists(DlManApp.dp8_path(app.rootPath()));
 			} catch (IOException) {
 				return false;
 			}
@@ -316,11 +316,12 @@ namespace dlman
 			FlowLayoutPanel panel = ViewParts.panel(this, "設定", 480, 60);
 			Label folder = ViewParts.label(panel, "データフォルダ: " + root, 460);
 			ViewParts.button(panel, "データの保存先を変更", (s, e) => {
-				OpenFileDialog dialog = new OpenFileDialog { Filter = "data.dp8|data.dp8" };
-				if (dialog.ShowDialog() == DialogResult.OK) {
-					app.setDbPath(dialog.FileName);
-					need_reboot_p = app.rootPath() != root;
-					folder.Text = "データフォルダ: " + app.rootPath();
+				using (OpenFileDialog dialog = new OpenFileDialog { Filter = "data.dp8|data.dp8" }) {
+					if (dialog.ShowDialog() == DialogResult.OK) {
+						app.setDbPath(dialog.FileName);
+						need_reboot_p = app.rootPath() != root;
+						folder.Text = "データフォルダ: " + app.rootPath();
+					}
 				}
 			});
 			ViewParts.button(panel, "閉じる", (s, e) => Close());
