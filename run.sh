@@ -20,5 +20,5 @@ trap "kill $!" EXIT
 [ -n "$DISPLAY" ] || in_net="$in_net xvfb-run -a"
 case "$1" in
 	test) $in_net dotnet test tests --no-build ;;
-	*) $in_net mono 0*/bin/Debug/net48/"$1".exe ;;
+	*) $in_net mono "$1"/bin/Debug/net48/"$1".exe ;;
 esac
