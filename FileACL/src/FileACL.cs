@@ -40,35 +40,35 @@ namespace FileACL
                 return user.IsMemberOf(group);
             }
         }
-        public void setDirectoryParmsionEveryoneFullControl(String path,bool checkOwner)
+        public void setDirectoryPermissionEveryoneFullControl(String path,bool checkOwner)
         {
             DirectorySecurity security = Directory.GetAccessControl(path);
             // When checkOwner is set, items owned by another account are skipped without any
             // error.
-            if (checkOwner && IsOnerDirectory(security) == false)
+            if (checkOwner && IsOwnerDirectory(security) == false)
             {
                 return;
             }
             security.SetAccessRule(directoryEveryoneFullControlAccessRule);
             Directory.SetAccessControl(path, security);
         }
-        static bool IsOnerDirectory(DirectorySecurity security)
+        static bool IsOwnerDirectory(DirectorySecurity security)
         {
             SecurityIdentifier si = WindowsIdentity.GetCurrent().User;
             // Ownership compares the owner SID with the user of the current process token.
             return security.GetOwner(typeof(SecurityIdentifier)).Equals(si);
 
         }
-        bool IsOnerFile(FileSecurity security)
+        bool IsOwnerFile(FileSecurity security)
         {
             SecurityIdentifier si = WindowsIdentity.GetCurrent().User;
             return security.GetOwner(typeof(SecurityIdentifier)).Equals(si);
 
         }
-        public void setFileParmsionEveryoneFullControl(String path,bool checkOwner)
+        public void setFilePermissionEveryoneFullControl(String path,bool checkOwner)
         {
             FileSecurity security = File.GetAccessControl(path);
-            if (checkOwner && IsOnerFile(security) == false)
+            if (checkOwner && IsOwnerFile(security) == false)
             {
                 return;
             }
@@ -100,16 +100,16 @@ namespace FileACL
         }
         public void SetPermissionEveryoneFullControlRecursive(String dir, bool checkOwner)
         {
-            setDirectoryParmsionEveryoneFullControl(dir,checkOwner);
+            setDirectoryPermissionEveryoneFullControl(dir,checkOwner);
             // The whole tree is listed before any change, and one path that throws stops the
             // remaining items.
             foreach (string directory in Directory.GetDirectories(dir, "*", System.IO.SearchOption.AllDirectories))
             {
-                setDirectoryParmsionEveryoneFullControl(directory,checkOwner);
+                setDirectoryPermissionEveryoneFullControl(directory,checkOwner);
             }
             foreach (String file in Directory.GetFiles(dir, "*", System.IO.SearchOption.AllDirectories))
             {
-                setFileParmsionEveryoneFullControl(file,checkOwner);
+                setFilePermissionEveryoneFullControl(file,checkOwner);
             }
         }
         static void test()
