@@ -13,8 +13,8 @@ namespace NetCheck
         {
             try
             {
-                var ipAddress = System.Net.Dns.GetHostEntry(hostName);
-                if (ipAddress.AddressList.Length > 0)
+                var hostEntry = System.Net.Dns.GetHostEntry(hostName);
+                if (hostEntry.AddressList.Length > 0)
                     return true;
             }
             catch (SocketException)

@@ -7,7 +7,7 @@ namespace NetCheck
         /// <summary>
         /// The machine's network interfaces.
         /// </summary>
-        public NetworkInterface[] GetNetWorkInterface()
+        public NetworkInterface[] GetNetworkInterfaces()
         {
             return NetworkInterface.GetAllNetworkInterfaces();
         }

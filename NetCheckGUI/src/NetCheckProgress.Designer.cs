@@ -57,7 +57,7 @@ namespace NetCheckGUI
             this.ExitButton.TabIndex = 2;
             this.ExitButton.Text = "中止";
             this.ExitButton.UseVisualStyleBackColor = true;
-            this.ExitButton.Click += new System.EventHandler(this.button1_Click);
+            this.ExitButton.Click += new System.EventHandler(this.ExitButton_Click);
             // 
             // NetCheckProgress
             // 

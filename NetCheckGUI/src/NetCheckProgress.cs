@@ -32,11 +32,11 @@ namespace NetCheckGUI
 
             // BackgroundWorkerクラスのインスタンスを作成する
             _backgroundWorker = new BackgroundWorker();
-            _backgroundWorker.DoWork += new DoWorkEventHandler(this.BackgroundWorker1_DoWork);
+            _backgroundWorker.DoWork += new DoWorkEventHandler(this.BackgroundWorker_DoWork);
             _backgroundWorker.ProgressChanged += new ProgressChangedEventHandler(
-                                                    this.BackgroundWorker1_ProgressChanged);
+                                                    this.BackgroundWorker_ProgressChanged);
             _backgroundWorker.RunWorkerCompleted +=
-                new RunWorkerCompletedEventHandler(this.BackgroundWorker1_RunWorkerCompleted);
+                new RunWorkerCompletedEventHandler(this.BackgroundWorker_RunWorkerCompleted);
             // This and WorkerReportsProgress must be true before the worker starts, otherwise
             // CancelAsync and ReportProgress throw.
             _backgroundWorker.WorkerSupportsCancellation = true;
@@ -66,7 +66,7 @@ namespace NetCheckGUI
         /// </summary>
         /// <param name="sender">イベント発生オブジェクト</param>
         /// <param name="e">イベント引数</param>
-        private void BackgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        private void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker bgWorker = (BackgroundWorker)sender;
 
@@ -76,7 +76,7 @@ namespace NetCheckGUI
             netCheckModel.Execute(bgWorker, e);
         }
 
-        private void BackgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void BackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             _progressBar.Value = e.ProgressPercentage;
             // UserState must be a string or null; any other object makes this cast throw.
@@ -88,7 +88,7 @@ namespace NetCheckGUI
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void BackgroundWorker1_RunWorkerCompleted(object sender,
+        private void BackgroundWorker_RunWorkerCompleted(object sender,
                                                             RunWorkerCompletedEventArgs e)
         {
             // エラーチェック
@@ -128,7 +128,7 @@ namespace NetCheckGUI
         /// </summary>
         /// <param name="sender">イベント送信オブジェクト</param>
         /// <param name="e">イベント引数</param>
-        private void button1_Click(object sender, EventArgs e)
+        private void ExitButton_Click(object sender, EventArgs e)
         {
             // 非同期の実行の有無を調べる
             if (_backgroundWorker.IsBusy == true)

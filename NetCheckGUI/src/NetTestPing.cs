@@ -82,7 +82,7 @@ namespace NetCheckGUI
         public PingIpList InterfaceIPList { get; set; }
         public PingIpList DnsPingList { get; set; }
         public PingIpList DhcpPingList { get; set; }
-        public PingIpList GateWayPingList { get; set; }
+        public PingIpList GatewayPingList { get; set; }
     }
 
     class InterfacesPingReport
@@ -95,7 +95,7 @@ namespace NetCheckGUI
     class NetTestPing
     {
         DelegateAddMessage _addMessage;
-        List<InterfacePingReport> _interfacePingeports;
+        List<InterfacePingReport> _interfacePingReports;
 
         /// <summary>
         /// All checks run inside the constructor on the calling thread; adapters that are down give
@@ -106,21 +106,21 @@ namespace NetCheckGUI
             _addMessage = addMessage;
 
             NetInterface netInterface = new NetInterface();
-            NetworkInterface[] interfaces = netInterface.GetNetWorkInterface();
-            _interfacePingeports = new List<InterfacePingReport>();
+            NetworkInterface[] interfaces = netInterface.GetNetworkInterfaces();
+            _interfacePingReports = new List<InterfacePingReport>();
 
             // Cancellation does not end this loop; later adapters still get a report, with lists
             // left empty by Add.
-            foreach (var intercafeCard in interfaces)
+            foreach (var interfaceCard in interfaces)
             {
                 InterfacePingReport interfacePingReport =
-                                                GetInterfacePing(intercafeCard, bgWorker);
+                                                GetInterfacePing(interfaceCard, bgWorker);
                 if(interfacePingReport != null)
                 {
-                    _interfacePingeports.Add(interfacePingReport);
+                    _interfacePingReports.Add(interfacePingReport);
                     _addMessage(new NetCheckError(string.Join("\n", interfacePingReport._networkCard,
                         interfacePingReport.InterfaceIPList, interfacePingReport.DnsPingList,
-                        interfacePingReport.DhcpPingList, interfacePingReport.GateWayPingList)));
+                        interfacePingReport.DhcpPingList, interfacePingReport.GatewayPingList)));
                 }
 
             }
@@ -176,7 +176,7 @@ namespace NetCheckGUI
                 InterfaceIPList = ipList,
                 DnsPingList = dnsPingList,
                 DhcpPingList = dhcpPingList,
-                GateWayPingList = gatewayPingList
+                GatewayPingList = gatewayPingList
             };
         }
     }
