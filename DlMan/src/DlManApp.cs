@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Threading;
 
@@ -26,7 +25,6 @@ public partial class DlManApp : IDisposable
 	private void deleteAppModel()
 	{
 		app_model_delete();
-		GC.KeepAlive(this);
 	}
 
 	public unsafe DlManAppModel* getAppModel()
@@ -34,13 +32,11 @@ public partial class DlManApp : IDisposable
 		return app_model;
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool forceAppClose()
 	{
 		return force_app_close_p;
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool recreateMainViewP()
 	{
 		return recreate_main_view_p;
@@ -57,9 +53,9 @@ public partial class DlManApp : IDisposable
 				+ "\n\nなお、再生プレイヤーを起動している場合には、[OK]\nボタンを押す前に全ての再生プレイヤーソフトウェア"
 				+ "\nを終了してください。", "警告", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) == DialogResult.OK) {
 			resetWithoutGui();
-			System.Windows.Forms.MessageBox.Show("初期化が完了しました。\nOKボタンを押すとデイジーポッド８管理者用設定が終了しますので、"
+			MessageBox.Show("初期化が完了しました。\nOKボタンを押すとデイジーポッド８管理者用設定が終了しますので、"
 					+ "\nデイジーポッド８管理者用設定を再度起動してください。",
-				"初期化完了", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+				"初期化完了", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			// The message above tells the user the tool is ending and must be started again.
 			exit(0);
 		}
@@ -71,7 +67,6 @@ public partial class DlManApp : IDisposable
 		FileACL.FileACL acl_obj = new FileACL.FileACL();
 		// After the reset, gives Everyone full control over the whole data folder tree.
 		acl_obj.SetPermissionEveryoneFullControlRecursive(root_path, false);
-		GC.KeepAlive(this);
 	}
 
 	public unsafe void setDbPath(string path)
@@ -83,31 +78,24 @@ public partial class DlManApp : IDisposable
 			string folder = System.IO.Path.GetDirectoryName(path);
 			dlman_set_root(app_model, folder);
 		}
-		GC.KeepAlive(this);
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool downloadZipAndUnzip(int index, DlManStatus* status)
 	{
-		bool result = dlman_server_download_zip_unzip(app_model, index, status);
-		GC.KeepAlive(this);
-		return result;
+		return dlman_server_download_zip_unzip(app_model, index, status);
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool removeTitles(int num, int* index)
 	{
 		int j = 0;
 		// Stops at the first id that cannot be removed and returns false. Ids removed before it
 		// stay removed. With num 0 nothing is touched and the result is true.
 		while (j < num) {
-			int k = index[j];
-			if (!dlman_rm_book_id(app_model, k)) {
+			if (!dlman_rm_book_id(app_model, index[j])) {
 				return false;
 			}
 			j++;
 		}
-		GC.KeepAlive(this);
 		return true;
 	}
 
@@ -123,37 +111,30 @@ public partial class DlManApp : IDisposable
 			force_app_close_p = true;
 			Application.Exit();
 		}
-		GC.KeepAlive(this);
 	}
 
 	public void showCopyrightView()
 	{
 		dlman.CopyrightView copyright_view = new dlman.CopyrightView();
 		copyright_view.ShowDialog();
-		GC.KeepAlive(this);
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool showChangeUserView()
 	{
 		dlman.ChangeUserView change_user_view = new dlman.ChangeUserView(this);
 		if (change_user_view.updateUserList()) {
 			change_user_view.ShowDialog();
-			bool changed_p = change_user_view.userChangedP();
-			GC.KeepAlive(this);
-			return changed_p;
+			return change_user_view.userChangedP();
 		} else {
-			System.Windows.Forms.MessageBox.Show("ユーザ一覧の取得に失敗しました。\nデータベースのエラーです。",
+			MessageBox.Show("ユーザ一覧の取得に失敗しました。\nデータベースのエラーです。",
 				"デイジーポッド８管理者用設定", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 		}
-		GC.KeepAlive(this);
 		return false;
 	}
 
 	public unsafe void changeUser(int local_user_id)
 	{
 		dlman_set_user(&app_model->model, local_user_id);
-		GC.KeepAlive(this);
 	}
 
 	public void startProgressThread()
@@ -175,7 +156,7 @@ public partial class DlManApp : IDisposable
 		progress_thread = new Thread(new ParameterizedThreadStart(testProgressThreadBridge));
 	}
 
-	public unsafe void testProgress()
+	public void testProgress()
 	{
 		progress_thread = new Thread(new ParameterizedThreadStart(testProgressThreadBridge));
 		progress_view = new dlman.ProgressView(this, 100);
@@ -198,7 +179,6 @@ public partial class DlManApp : IDisposable
 			i++;
 		}
 		progress_view.progressFinished();
-		GC.KeepAlive(this);
 	}
 
 	public void showNewBookshelfView()
@@ -206,10 +186,9 @@ public partial class DlManApp : IDisposable
 		dlman.StudentBookshelfSettingView bookshelf_setting_view = new dlman.StudentBookshelfSettingView(this, -1);
 		bookshelf_setting_view.Text = "本だな作成";
 		bookshelf_setting_view.ShowDialog();
-		GC.KeepAlive(this);
 	}
 
-	public void showBookshelfSettingView(int bookshelf_index, [MarshalAs(UnmanagedType.U1)] bool real_p)
+	public void showBookshelfSettingView(int bookshelf_index, bool real_p)
 	{
 		Form bookshelf_setting_view ;
 		if (!real_p) {
@@ -220,7 +199,6 @@ public partial class DlManApp : IDisposable
 			bookshelf_setting_view = new dlman.BookshelfSettingView(this, bookshelf_index);
 		}
 		bookshelf_setting_view.ShowDialog();
-		GC.KeepAlive(this);
 	}
 
 	public void updateMainViewBookshelfTabs()
@@ -229,7 +207,6 @@ public partial class DlManApp : IDisposable
 		// builds a new view.
 		recreate_main_view_p = true;
 		main_view.Close();
-		GC.KeepAlive(this);
 	}
 
 	static void importSbddThreadBridge(object obj)
@@ -268,7 +245,7 @@ public partial class DlManApp : IDisposable
 		((DlManApp)obj).networkLoginThread();
 	}
 
-	private unsafe void networkLogin()
+	private void networkLogin()
 	{
 		progress_thread = new Thread(new ParameterizedThreadStart(networkLoginThreadBridge));
 		progress_view = new dlman.ProgressView(this, 1);
@@ -285,7 +262,7 @@ public partial class DlManApp : IDisposable
 		// try, so it always holds the outcome of the last attempt.
 		while (i < 3) {
 			bool r = dlman_login(&app_model->model,
-					gcrootTarget(worker_data->login_id), gcrootTarget(worker_data->password), (DlManStatus*)worker_data);
+					gcrootTarget(worker_data->login_id), gcrootTarget(worker_data->password), &worker_data->status);
 			worker_data->result = (byte)(r ? 1 : 0);
 			if (r) {
 				break;
@@ -295,7 +272,6 @@ public partial class DlManApp : IDisposable
 		}
 		// Runs whether or not the sign-in succeeded, so the progress dialog always closes.
 		progress_view.progressFinished();
-		GC.KeepAlive(this);
 	}
 
 	static void getOnlineBookListThreadBridge(object obj)
@@ -309,7 +285,7 @@ public partial class DlManApp : IDisposable
 		// Same retry rule as sign-in: at most 3 attempts, 100 ms apart, and result holds the last
 		// outcome.
 		while (i < 3) {
-			byte r = (byte)(dlman_get_online_book_list(&app_model->model, (DlManStatus*)progress_data) ? 1 : 0);
+			byte r = (byte)(dlman_get_online_book_list(&app_model->model, &progress_data->status) ? 1 : 0);
 			progress_data->result = r;
 			if (r != 0) {
 				break;
@@ -320,10 +296,8 @@ public partial class DlManApp : IDisposable
 		// Runs even when every fetch failed.
 		removeUnreferencedDownloadedBookInstances();
 		progress_view.progressFinished();
-		GC.KeepAlive(this);
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	private unsafe bool runCheckDataFolder()
 	{
 		bool result = true;
@@ -361,7 +335,6 @@ public partial class DlManApp : IDisposable
 				result = false;
 			}
 		}
-		GC.KeepAlive(this);
 		return result;
 	}
 
@@ -377,8 +350,7 @@ public partial class DlManApp : IDisposable
 			do {
 				dlman.AdminSetupView view = new dlman.AdminSetupView();
 				Application.Run(view);
-				int pushed_button = view.getPushedButton();
-				switch (pushed_button) {
+				switch (view.getPushedButton()) {
 					case 0:
 						dlman_quit_startup_setup_line(app_model);
 						retry_p = false;
@@ -389,32 +361,26 @@ public partial class DlManApp : IDisposable
 						break;
 					case 2:
 						bool r = dlman_remove_admin_setting(app_model);
-						GC.KeepAlive(this);
 						// Shows the screen again if removal failed, after saying so.
 						retry_p = !r;
-						System.Windows.Forms.MessageBox.Show(r ? "共有の設定を解除しました。" : "共有の設定を解除できませんでした。",
-								"デイジーポッド８管理者用設定", System.Windows.Forms.MessageBoxButtons.OK,
-								r ? System.Windows.Forms.MessageBoxIcon.Asterisk : System.Windows.Forms.MessageBoxIcon.Hand);
+						MessageBox.Show(r ? "共有の設定を解除しました。" : "共有の設定を解除できませんでした。",
+								"デイジーポッド８管理者用設定", MessageBoxButtons.OK,
+								r ? MessageBoxIcon.Asterisk : MessageBoxIcon.Hand);
 						break;
 				}
 			} while (retry_p);
 		}
-		GC.KeepAlive(this);
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	private unsafe bool removeAdminSetting()
 	{
-		bool result = dlman_remove_admin_setting(app_model);
-		GC.KeepAlive(this);
-		return result;
+		return dlman_remove_admin_setting(app_model);
 	}
 
-	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	protected virtual void Dispose(bool disposing)
 	{
 		if (disposing) {
 			app_model_delete();
-			GC.KeepAlive(this);
 		}
 	}
 
@@ -422,6 +388,5 @@ public partial class DlManApp : IDisposable
 	{
 		Dispose(true);
 		GC.SuppressFinalize(this);
-		GC.KeepAlive(this);
 	}
 }

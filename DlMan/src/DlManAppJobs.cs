@@ -11,7 +11,6 @@ public partial class DlManApp
 {
 	private string portable_path;
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	private unsafe bool startAdminSetting()
 	{
 		if (!runCheckDataFolder()) {
@@ -23,7 +22,6 @@ public partial class DlManApp
 			main_view = new dlman.MainView(this);
 			Application.Run(main_view);
 		} while (recreate_main_view_p);
-		GC.KeepAlive(this);
 		return true;
 	}
 
@@ -60,7 +58,6 @@ public partial class DlManApp
 		progress_view = null;
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool login(string login_id, string password)
 	{
 		NetworkLoginWorkerData worker_data = new NetworkLoginWorkerData();
@@ -76,7 +73,6 @@ public partial class DlManApp
 		return worker_data.result != 0;
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool getOnlineBookList()
 	{
 		ProgressWorkerData worker_data = new ProgressWorkerData();
@@ -87,7 +83,6 @@ public partial class DlManApp
 	}
 
 	// Downloads the online list's lines of the num indexes, a progress step each.
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool downloadTitles(int num, int* index)
 	{
 		ProgressWorkerData worker_data = new ProgressWorkerData();
@@ -110,7 +105,6 @@ public partial class DlManApp
 			progress_view.setProgressStep(i + 1);
 		}
 		progress_view.progressFinished();
-		GC.KeepAlive(this);
 	}
 
 	private static string selectFolder(string folder)
