@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
-// DlManApp's jobs: their starters, the worker threads, and what the views read.
+// DlManApp's tasks for the main view: their starters, the worker threads, and what the views read.
 public partial class DlManApp
 {
 	private string portable_path;
